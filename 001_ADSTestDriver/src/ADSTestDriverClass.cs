@@ -233,23 +233,24 @@ namespace ADSTestDriver
             string asmPath = System.IO.Path
                 .GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             // All paths below are built by plain concatenation and rely on this trailing
-            // backslash.
-            asmPath += "\\";
+            // directory separator.
+            asmPath += Path.DirectorySeparatorChar;
             /*________FOR INIT LOG ___________*/
             if (!log4net.LogManager.GetRepository().Configured)
             {
                 string configFile = asmPath + "logfile.txt";
                 /*  Search for log4net.config path and processing trace log path.
               search paths are asm path and parent. */
-                string[] entries = asmPath.Split('\\');
+                string[] entries = asmPath.Split(Path.DirectorySeparatorChar);
 
                 string asmParentPath = "";
-                // Worked example: "C:\a\b\" splits into "C:", "a", "b" and a trailing empty entry.
-                // Dropping only that last entry rebuilds "C:\a\b\", so log4net.config and
-                // logfile.txt sit next to the assembly.
+                // Worked example: "C:\a\b\" splits into "C:", "a", "b" and a trailing empty entry
+                // ("/a/b/" into "", "a", "b" and ""). Dropping only that last entry rebuilds the
+                // path with its trailing separator, so log4net.config and logfile.txt sit next to
+                // the assembly.
                 for (int i = 0; i < entries.Length - 1; i++)
                 {
-                    asmParentPath += (entries[i] + "\\");
+                    asmParentPath += (entries[i] + Path.DirectorySeparatorChar);
                 }
                 System.IO.FileInfo myFile = new System.IO.FileInfo(asmParentPath + "log4net.config");
 
@@ -1783,6 +1784,7 @@ namespace ADSTestDriver
             if (!hastestStarted)
             {
                 log.Info("OnCommClientDataChange hastestStarted is false, returning! not continueing test");
+                return;
             }
             var incomingTag = change.Tag.ToUpper();
             // The change value must be a boxed bool. A tag of any other type throws

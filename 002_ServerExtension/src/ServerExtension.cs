@@ -306,8 +306,8 @@ public class ServerExtension : IServerExtension
                                 break;
 
                             case "DisconnectFromPLC":
-                                ADSOperationCode status = clientDriver.DisconnectFromPLC();
-                                if (status == ADSOperationCode.OperationSucceeded)
+                                ADSOperationCode disconnectStatus = clientDriver.DisconnectFromPLC();
+                                if (disconnectStatus == ADSOperationCode.OperationSucceeded)
                                 {
                                     c.ExtensionResult = ServerExtensionErrorValue.ServerExtensionSuccess;
                                     c.ReadValue = ServerExtensionErrorValue.ServerExtensionSuccess;
