@@ -14,18 +14,14 @@ public class TestRunTests
     /// Connects, saves the cases as "run test" and loads them. The first case reacts to
     /// MAIN.BLAMPRED becoming true, the second to it becoming false.
     /// </summary>
-    private static void LoadCases(TestCase first, TestCase second = null)
+    private static void LoadCases(params TestCase[] cases)
     {
         Host.Plc("MAIN.bLampRed", false);
         Host.Start();
         Host.Send("ConnectPLC", Host.Connect);
         Host.Send("SetNewTestCaseFlag", "true");
-        foreach (TestCase testCase in new[] { first, second })
+        foreach (TestCase testCase in cases)
         {
-            if (testCase == null)
-            {
-                continue;
-            }
             foreach (var input in testCase.Inputs)
             {
                 Host.Send("UpdateSingleInput", input);
@@ -39,6 +35,7 @@ public class TestRunTests
         }
         Host.Send("SaveSingleFile", Host.Case("run test", null, new string[0]));
         Host.Send("GetCurrentTestCases", "run test");
+        // Lets the poll report the outputs' first values before a test changes them.
         Thread.Sleep(700);
     }
 
