@@ -5,7 +5,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 
 namespace TwinCAT.Ads
@@ -105,7 +104,7 @@ namespace TwinCAT.Ads
         public void WriteAny(long indexGroup, long indexOffset, string value, int[] args)
         {
             string text = value.PadRight(args[0], '\0').Substring(0, args[0]);
-            Target().Write(indexGroup, indexOffset, Encoding.Latin1.GetBytes(text + "\0"), value);
+            Target().Write(indexGroup, indexOffset, StandInPlc.Encode(text), value);
         }
 
         /// <summary>
