@@ -1,6 +1,7 @@
 // Stand-in for Beckhoff's TcAdsClient (no registry here serves it): the calls that the driver makes,
 // each doing its work on the stand-in PLC (StandInPlc.cs) that answers at the connected address.
-// Where no PLC answers, every call that reaches the target throws, as ADS does.
+// Where no PLC answers, every call that reaches the target throws once the ADS timeout has
+// elapsed, as ADS does.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -11,6 +12,11 @@ namespace TwinCAT.Ads
 {
     public class TcAdsClient : IDisposable
     {
+        /// <summary>
+        /// How long a call waits for an answer; kept short here.
+        /// </summary>
+        private const int Timeout = 1000;
+
         private StandInPlc plc;
         private string address = "no address";
         private bool disposed;
@@ -46,6 +52,7 @@ namespace TwinCAT.Ads
             }
             if (plc == null)
             {
+                Thread.Sleep(Timeout);
                 throw new InvalidOperationException("ADS error 1861 (0x745): timeout elapsed, no PLC answers at " + address);
             }
             return plc;
