@@ -72,6 +72,42 @@ public class AdsClientTests
         }
     }
 
+    /// <summary>
+    /// Tags subscribed as written in the PLC, not upper-cased. The poll reads each one at its own
+    /// place in the sum read's reply, a SINT as well, and skips only a STRING, which it cannot read.
+    /// </summary>
+    [Fact]
+    public void Poll_ReadsEachSubscribedTagInStep_PastOneItCannotRead()
+    {
+        string file = Path.Combine(Host.Dir, "poll-plc.json");
+        File.WriteAllText(file, @"{ ""amsNetId"": ""127.0.0.1.1.1"", ""port"": 853, ""symbols"": [
+            { ""name"": ""MAIN.nLevel"", ""type"": ""SINT"", ""comment"": ""output"", ""value"": -3 },
+            { ""name"": ""MAIN.sText"", ""type"": ""STRING(80)"", ""comment"": ""output"" },
+            { ""name"": ""MAIN.bRun"", ""type"": ""BOOL"", ""comment"": ""output"", ""value"": true } ] }");
+        Environment.SetEnvironmentVariable("ADS_PLC_FILE", file);
+        var client = new AdsClient("PLC1", Host.AmsNetId, 853);
+        var changes = new BlockingCollection<DataValue>();
+        client.DataChange += (sender, change) => changes.Add(change);
+        try
+        {
+            client.Connect();
+            client.LoadVariableInfos();
+
+            foreach (string tag in new[] { "MAIN.nLevel", "MAIN.sText", "MAIN.bRun" })
+            {
+                client.Subscribe(tag, 0, false, null);
+            }
+
+            Assert.True(Host.WaitFor(() => changes.Count == 2));
+            Assert.Equal(new[] { "MAIN.bRun = True", "MAIN.nLevel = -3" }, changes.Select(c => c.Tag + " = " + c.Value).OrderBy(c => c));
+        }
+        finally
+        {
+            client.Stop();
+            Environment.SetEnvironmentVariable("ADS_PLC_FILE", Host.SamplePlc);
+        }
+    }
+
     [Fact]
     public void LoadVariableInfos_FiltersCommentsIgnoringCase_LeavesPointersOut_AndCountsArrayElements()
     {

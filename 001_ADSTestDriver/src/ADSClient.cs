@@ -22,7 +22,7 @@ namespace ADSTestDriver
         private object availableLock = new object();
 
         private bool isPolling = true;
-        private Dictionary<int, string> notificationHandles = new Dictionary<int, string>();
+        private IDictionary<int, string> notificationHandles = new ConcurrentDictionary<int, string>();
         private IDictionary<string, VariableInfo> variableInfos;
 
         private const int ADS_READ_BLOCKSIZE = 1024;
@@ -74,9 +74,8 @@ namespace ADSTestDriver
         }
 
         /// <summary>
-        /// Only this lookup uses the tag in upper case. GetSizeForTag, GetArrayLengthForTag and
-        /// GetVariableInfos look the tag up exactly as given, and the keys are stored in upper
-        /// case.
+        /// This lookup, GetSizeForTag and GetArrayLengthForTag use the tag in upper case, as the
+        /// keys are stored. GetVariableInfos looks the tag up exactly as given.
         /// </summary>
         public override Type GetTypeForTag(string tag)
         {
@@ -89,7 +88,7 @@ namespace ADSTestDriver
         public int GetSizeForTag(string tag)
         {
             VariableInfo variableInfo = null;
-            if (variableInfos.TryGetValue(tag, out variableInfo))
+            if (variableInfos.TryGetValue(tag.ToUpper(), out variableInfo))
                 return variableInfo.Size;
             throw new ApplicationException("Size requested for unknown tag " + tag);
         }
@@ -288,14 +287,16 @@ namespace ADSTestDriver
         {
             runWatcherThread = false;
 
-            foreach (int notiHandle in notificationHandles.Keys)
-            {
-                client.DeleteDeviceNotification(notiHandle);
-                client.DeleteVariableHandle(notiHandle);
-            }
-
             if (client != null)
             {
+                foreach (int notiHandle in notificationHandles.Keys)
+                {
+                    client.DeleteDeviceNotification(notiHandle);
+                }
+                foreach (int varHandle in variableHandles.Values)
+                {
+                    client.DeleteVariableHandle(varHandle);
+                }
                 client.Dispose();
             }
 
@@ -306,7 +307,7 @@ namespace ADSTestDriver
         private int GetArrayLengthForTag(string tag)
         {
             VariableInfo variableInfo = null;
-            if (variableInfos.TryGetValue(tag, out variableInfo))
+            if (variableInfos.TryGetValue(tag.ToUpper(), out variableInfo))
                 return variableInfo.ArraySize;
             throw new System.ApplicationException("Array length requested for unknown tag " + tag);
         }
@@ -478,8 +479,8 @@ namespace ADSTestDriver
         }
 
         /// <summary>
-        /// Add throws if the same address is added twice, so subscribing to a tag a second time
-        /// fails here after its watcher has already been added.
+        /// Add throws if the same address is added twice; Subscribe checks CheckAvailableTag first,
+        /// so a tag is subscribed only once.
         /// </summary>
         private void AddAvailableTag(ServerTag tag)
         {
@@ -513,7 +514,7 @@ namespace ADSTestDriver
             {
                 try
                 {
-                    while (client == null)
+                    while (client == null && runWatcherThread)
                    {
                         CreateClient();
                         if (client == null)
@@ -521,8 +522,8 @@ namespace ADSTestDriver
                     }
 
 
-                    // Releases Initialize only once a client exists. If the client never appears,
-                    // Initialize stops waiting after 5 seconds.
+                    // Releases Initialize once a client exists or the watcher is stopped. If neither
+                    // happens, Initialize stops waiting after 5 seconds.
                     adsIComplete.Set();
 
                     int cnt = 0;
@@ -539,13 +540,14 @@ namespace ADSTestDriver
                                 // client. The outer while loop then reconnects on its next pass.
                                 if (!(state.AdsState == TwinCAT.Ads.AdsState.Run))
                                 {
-                                    client = null;
-                                    IsConnected = false;
+                                    DisposeClient();
                                 }
                             }
                             catch (Exception ex)
                             {
+                                client.Dispose();
                                 client = null;
+                                variableHandles.Clear();
                                 IsConnected = false;
                                 
                             }
@@ -601,6 +603,7 @@ namespace ADSTestDriver
                                     ValueWatcher w = localWatchers[v];
                                     Type type = w.Type;
                                     object result = null;
+                                    long start = reader.BaseStream.Position;
 
                                     try
                                     {
@@ -633,19 +636,21 @@ namespace ADSTestDriver
                                     }
                                     catch (UnsupportedTypeException oException)
                                     {
-                                        // Skipping on an exception leaves the reader wherever the
-                                        // read stopped, so values after this watcher in the same
-                                        // block are read from that point.
+                                        // Skipping on an exception moves the reader past this
+                                        // watcher's Length bytes, so the values after it in the
+                                        // same block are read from their own place.
+                                        reader.BaseStream.Position = start + w.Length;
                                         continue;
                                     }
                                     catch (Exception oException)
                                     {
+                                        reader.BaseStream.Position = start + w.Length;
                                         continue;
                                     }
                                     // Values with a non-zero error code are still read, so the
                                     // stream stays in step, but they raise no event. HasChanged
                                     // also stops a repeated value from raising an event.
-                                    if (!errors.Contains(v) && w.HasChanged(result))
+                                    if (!errors.Contains(v) && w.HasChanged(result) && DataChange != null)
                                         DataChange(this, new DataValue(Identifier, w.Tag, System.DateTime.UtcNow, result));
                                 }
                             }
@@ -763,13 +768,17 @@ namespace ADSTestDriver
             if (client.ReadState().AdsState == TwinCAT.Ads.AdsState.Run)
             {
                 client.AdsNotificationEx += OnNotification;
-                for (int v = 0; v < watchers.Count; v++)
-                    watchers[v].Handle = client.CreateVariableHandle(watchers[v].Tag);
+                lock (watcherLock)
+                {
+                    for (int v = 0; v < watchers.Count; v++)
+                        watchers[v].Handle = client.CreateVariableHandle(watchers[v].Tag);
+                }
 
                 IsConnected = true;
             }
             else
             {
+                client.Dispose();
                 client = null;
                 IsConnected = false;
             }
@@ -785,6 +794,8 @@ namespace ADSTestDriver
                 newValue = reader.ReadBoolean();
             else if (type.Equals(typeof(byte)))
                 newValue = reader.ReadByte();
+            else if (type.Equals(typeof(sbyte)))
+                newValue = reader.ReadSByte();
             else if (type.Equals(typeof(short)))
                 newValue = reader.ReadInt16();
             else if (type.Equals(typeof(int)))
@@ -816,7 +827,7 @@ namespace ADSTestDriver
 
             // Handles that are not in the map are ignored, so only notifications registered
             // through Subscribe raise DataChange.
-            if (notificationHandles.TryGetValue(e.NotificationHandle, out tag))
+            if (notificationHandles.TryGetValue(e.NotificationHandle, out tag) && DataChange != null)
             {
                 DataChange(this, new DataValue(Identifier, tag, DateTime.FromFileTime(e.TimeStamp), e.Value));
             }
@@ -847,6 +858,9 @@ namespace ADSTestDriver
         /// </summary>
         public bool Subscribe(string tag, int cycleTime, bool useAsync, Type type)
         {
+            if (CheckAvailableTag(new AdsTag(Identifier, tag)))
+                return false;
+
             if (type == null)
                 type = GetTypeForTag(tag);
 

@@ -306,7 +306,7 @@ public class ServerExtension : IServerExtension
                                 break;
 
                             case "DisconnectFromPLC":
-                                ADSOperationCode disconnectStatus = clientDriver.DisconnectFromPLC();
+                                ADSOperationCode disconnectStatus = clientDriver == null ? ADSOperationCode.ADS_FAILED : clientDriver.DisconnectFromPLC();
                                 if (disconnectStatus == ADSOperationCode.OperationSucceeded)
                                 {
                                     c.ExtensionResult = ServerExtensionErrorValue.ServerExtensionSuccess;
