@@ -14,7 +14,7 @@ namespace ADSTestDriver
     public class AdsClient : CommunicationClientBase
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        private AutoResetEvent adsIComplete = new AutoResetEvent(false);
+        private AutoResetEvent initializeComplete = new AutoResetEvent(false);
         private AdsStream adsStream;
         private List<AdsSymbolInfo> adsSymbolInfos;
         private TcAdsClient client;
@@ -267,9 +267,7 @@ namespace ADSTestDriver
 
         public List<VariableInfo> LoadVariableInfos(string filter)
         {
-            List<VariableInfo> oVariableInfoList = LoadVariableInfos(false);
-
-            return oVariableInfoList;
+            return LoadVariableInfos(false);
         }
 
         public override object ReadValue(string tag)
@@ -319,11 +317,8 @@ namespace ADSTestDriver
         /// <param name="value"></param>
         public override void WriteValue(string tag, object value)
         {
-            object valueObject = value;
-            Type type = valueObject.GetType();
-
             int varHandle = GetHandle(tag);
-            client.WriteAny(varHandle, valueObject);                
+            client.WriteAny(varHandle, value);
         }
 
         public VariableInfo GetCurrentCollectionIndex(string variableName)
@@ -340,9 +335,7 @@ namespace ADSTestDriver
         /// </summary>
         public override void WriteAnyStringValue(string plcId, long indexGroup, long indexOffSet, string value)
         {
-            int p1 = value.Length;
-            int[] numArray = new int[] { p1 };
-            client.WriteAny(indexGroup, indexOffSet, value, numArray);
+            client.WriteAny(indexGroup, indexOffSet, value, new int[] { value.Length });
         }
 
         /// <summary>
@@ -373,7 +366,7 @@ namespace ADSTestDriver
             {
                 watcherThread = new Thread(WatcherTimerCallback);
                 watcherThread.Start();
-                adsIComplete.WaitOne(5000);
+                initializeComplete.WaitOne(5000);
             }
 
             IsConnected = true;
@@ -524,7 +517,7 @@ namespace ADSTestDriver
 
                     // Releases Initialize once a client exists or the watcher is stopped. If neither
                     // happens, Initialize stops waiting after 5 seconds.
-                    adsIComplete.Set();
+                    initializeComplete.Set();
 
                     int cnt = 0;
                     // watcherLock is held for the whole poll, so Subscribe blocks while a poll is
@@ -560,7 +553,7 @@ namespace ADSTestDriver
                         // Splits the watchers into blocks of at most ADS_READ_BLOCKSIZE. With 2500
                         // watchers this gives 3 blocks of 1024, 1024 and 452; with none the loop
                         // does not run.
-                        int blocks = (int)Math.Ceiling(cnt / 1024.0);
+                        int blocks = (int)Math.Ceiling(cnt / (double)ADS_READ_BLOCKSIZE);
                         for (int i = 0; i < blocks; i++)
                         {
                             // Only the last block is short. Its size is the remainder after the
