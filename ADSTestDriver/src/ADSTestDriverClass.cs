@@ -109,12 +109,11 @@ namespace ADSTestDriver
         /// </summary>
         public string GetCurrentTestFileName()
         {
-            string testFileName = ".json";
-            int val = currentTestFileName.IndexOf(testFileName);
-            string val_ = (val < 0)
+            string extension = ".json";
+            int index = currentTestFileName.IndexOf(extension);
+            return (index < 0)
                ? currentTestFileName
-               : currentTestFileName.Remove(val, testFileName.Length);
-            return val_;
+               : currentTestFileName.Remove(index, extension.Length);
         }
 
         /// <summary>
@@ -267,8 +266,7 @@ namespace ADSTestDriver
                         file_.WriteLine("<appender-ref ref=\"file\" />");
                         file_.WriteLine("</root>");
                         file_.WriteLine("<appender name=\"file\" type=\"log4net.Appender.RollingFileAppender\">");
-                        string filePath = @"<file value=""" + configFile + @"""/>";
-                        file_.WriteLine(filePath);
+                        file_.WriteLine(@"<file value=""" + configFile + @"""/>");
                         file_.WriteLine(@"<appendToFile value=""true"" />");
                         file_.WriteLine(@"<rollingStyle value=""Size"" />");
                         file_.WriteLine(@"<maxSizeRollBackups value=""5"" />");
@@ -286,28 +284,25 @@ namespace ADSTestDriver
 
             }
 
-            var dirPath_ = asmPath;
-
             const int ADS_SUCCESS = 0;
             const int ADS_ERROR_1 = -1;
             int retVal = ADS_ERROR_1;
 
-            log.InfoFormat("InitDriver _path = {0}", dirPath_);
-            _adsModulePath = dirPath_;
+            log.InfoFormat("InitDriver _path = {0}", asmPath);
+            _adsModulePath = asmPath;
 
             try
             {
 
                  // FIRST READ ALL FILES AND PUT THEM UNDER FileList array
                 // and see if there ar common file names. if there is something duplicated delete the second one!
-                FileInfo READ_TEST_FileList_ = new FileInfo(_adsModulePath + allTestCaseFileName);
-                if (READ_TEST_FileList_.Exists)
+                FileInfo fileListInfo_ = new FileInfo(_adsModulePath + allTestCaseFileName);
+                if (fileListInfo_.Exists)
                 {
-                    using (StreamReader inputOutput = new StreamReader(_adsModulePath + allTestCaseFileName))
+                    using (StreamReader r = new StreamReader(_adsModulePath + allTestCaseFileName))
                     {
-                        string jsonString2_ = inputOutput.ReadToEnd();
-                        FileList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<TestCaseFileName>>(jsonString2_);
-                        var distinctList = FileList.Distinct().ToList();
+                        string jsonString_ = r.ReadToEnd();
+                        FileList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<TestCaseFileName>>(jsonString_);
                     }
                     //remove possible redundant filenames!!
                     var fileCurrent_ = "";
@@ -330,9 +325,9 @@ namespace ADSTestDriver
                     // Without an index file, an empty JSON array is written so that later saves
                     // have a file to replace.
                     FileList.Clear();
-                    using (StreamWriter testName = new StreamWriter(_adsModulePath + allTestCaseFileName))
+                    using (StreamWriter sw_ = new StreamWriter(_adsModulePath + allTestCaseFileName))
                     {
-                        testName.Write(Newtonsoft.Json.JsonConvert.SerializeObject(FileList));
+                        sw_.Write(Newtonsoft.Json.JsonConvert.SerializeObject(FileList));
                     }
                     log.InfoFormat("InitDriver FileList file does not exists, count = {0} _adsModulePath = {1}", FileList.Count, _adsModulePath);
                 }
@@ -341,20 +336,20 @@ namespace ADSTestDriver
                 // jumps to the catch, so the files after it are not read.
                 using (StreamReader r = new StreamReader(_adsModulePath + OnlyInputsHMITagFile))
                 {
-                    string jsonString2_ = r.ReadToEnd();
-                    OnlyInputsHMITag = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Affectedinput>>(jsonString2_);
+                    string jsonString_ = r.ReadToEnd();
+                    OnlyInputsHMITag = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Affectedinput>>(jsonString_);
                 }
 
                 using (StreamReader r = new StreamReader(_adsModulePath + OnlyAnalogsHMITagFile))
                 {
-                    string jsonString2_ = r.ReadToEnd();
-                    OnlyAnalogsHMITag = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Analogdevice>>(jsonString2_);
+                    string jsonString_ = r.ReadToEnd();
+                    OnlyAnalogsHMITag = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Analogdevice>>(jsonString_);
                 }
 
                 using (StreamReader r = new StreamReader(_adsModulePath + OnlyOutputHMITagFile))
                 {
-                    string jsonString2_ = r.ReadToEnd();
-                    OnlyOutputHMITagList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Matchingoutput>>(jsonString2_);
+                    string jsonString_ = r.ReadToEnd();
+                    OnlyOutputHMITagList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Matchingoutput>>(jsonString_);
                     log.Info("InitDriver OnlyOutputHMITagList count = " + OnlyOutputHMITagList.Count);
                 }
                 retVal = ADS_SUCCESS;
@@ -370,16 +365,16 @@ namespace ADSTestDriver
         /// Returns 0 when an entry with the same name and state exists, -1 otherwise.
         /// String.CompareTo is a culture-sensitive comparison.
         /// </summary>
-        public int UpdateSingleOutput(Matchingoutput matchingoutputs)
+        public int UpdateSingleOutput(Matchingoutput outputToBeUpdated)
         {
 
             for (int j = 0; j < OnlyOutputHMITagList.Count; j++)
             {
                 var itemOutput = OnlyOutputHMITagList[j].output;
                 var itemOutMatchingState = OnlyOutputHMITagList[j].matchingstate;
-                if (itemOutput.CompareTo(matchingoutputs.output) == 0 && matchingoutputs.matchingstate == itemOutMatchingState)
+                if (itemOutput.CompareTo(outputToBeUpdated.output) == 0 && outputToBeUpdated.matchingstate == itemOutMatchingState)
                 {
-                    OnlyOutputHMITagList[j].matchingstate = matchingoutputs.matchingstate;
+                    OnlyOutputHMITagList[j].matchingstate = outputToBeUpdated.matchingstate;
                     return 0;
                 }
             }
@@ -502,9 +497,9 @@ namespace ADSTestDriver
                     FileList.Remove(fileN);
                 }
             }
-            using (StreamWriter testName = new StreamWriter(_adsModulePath + allTestCaseFileName))
+            using (StreamWriter sw_ = new StreamWriter(_adsModulePath + allTestCaseFileName))
             {
-                testName.Write(Newtonsoft.Json.JsonConvert.SerializeObject(FileList));
+                sw_.Write(Newtonsoft.Json.JsonConvert.SerializeObject(FileList));
             }
             retVal = 0;
             // Deleting any file also drops all loaded, pending and intermediate cases, whichever
@@ -538,7 +533,6 @@ namespace ADSTestDriver
             //whenever we save a file there can not be any enabled updates on the HMI screens.
             pastMatchingState = false;
             currentProcessingTag = "";
-            fileNamePath_ = fileNamePath_.Trim();
             if (fileNamePath_.ToLower().Contains(' '))
             {
                 fileNamePath_ = fileNamePath_.Replace(" ", "_");
@@ -565,9 +559,9 @@ namespace ADSTestDriver
             }
 
 
-            using (StreamWriter testName = new StreamWriter(_adsModulePath + fileNamePath_))
+            using (StreamWriter sw_ = new StreamWriter(_adsModulePath + fileNamePath_))
             {
-                testName.Write(Newtonsoft.Json.JsonConvert.SerializeObject(InterMediateRootObjects));
+                sw_.Write(Newtonsoft.Json.JsonConvert.SerializeObject(InterMediateRootObjects));
             }
             var testFileNameHolder_ = new TestCaseFileName();
             // The index keeps the trimmed name with its spaces; the disk name uses underscores and
@@ -576,7 +570,6 @@ namespace ADSTestDriver
 
             FileList.Add(testFileNameHolder_);
             //remove possible equal file names!
-            var distinctFileList = FileList.Distinct().ToList();
             for (var i = 0; i < FileList.Count-1; i++)
             {
                 var fileN = FileList[i];
@@ -587,9 +580,9 @@ namespace ADSTestDriver
             }
             // FileList holds at least the entry just added, so index 0 exists.
             log.InfoFormat("SaveSingleFile FileList = {0}, {1}, _adsModulePath = {2}", FileList.Count, FileList[0].fileName, _adsModulePath);
-            using (StreamWriter newtestName = new StreamWriter(_adsModulePath + allTestCaseFileName))
+            using (StreamWriter sw_ = new StreamWriter(_adsModulePath + allTestCaseFileName))
             {
-                newtestName.Write(Newtonsoft.Json.JsonConvert.SerializeObject(FileList));
+                sw_.Write(Newtonsoft.Json.JsonConvert.SerializeObject(FileList));
             }
             
             log.InfoFormat("SaveSingleFile Saved and FileList  = {0}", FileList.Count);
@@ -604,14 +597,14 @@ namespace ADSTestDriver
         /// inputAddress and analogAddress. An address with no entry in the tag lists is dropped
         /// without notice.
         /// </summary>
-        public int UpdateSingleRootObject(TestFileContent aobjectToBeAdded)
+        public int UpdateSingleRootObject(TestFileContent objectToBeAdded)
         {
             if (!newTestCaseFlag)
             {
                 log.InfoFormat("UpdateSingleRootObject newTestCaseFlag should be set to restart new case, newTestCaseFlag  = {0}", newTestCaseFlag);
                 return -1;
             }
-            string fileNamePath_ = aobjectToBeAdded.filename;
+            string fileNamePath_ = objectToBeAdded.filename;
             fileNamePath_ = fileNamePath_.Trim();
             if (fileNamePath_.ToLower().Contains(' '))
             {
@@ -626,14 +619,14 @@ namespace ADSTestDriver
                 InterMediateRootObjects = new List<Root>();
             }
             Root newItem = new Root();
-            newItem.ignore = aobjectToBeAdded.ignore;
-            newItem.comment = aobjectToBeAdded.comment;
+            newItem.ignore = objectToBeAdded.ignore;
+            newItem.comment = objectToBeAdded.comment;
             newItem.matchingoutputs = new List<Matchingoutput>();
             newItem.affectedinputs = new List<Affectedinput>();
             newItem.analogdevices = new List<Analogdevice>();
-            var outputs_ = aobjectToBeAdded.outputs;
-            var inputs_ = aobjectToBeAdded.inputs;
-            var analogs_ = aobjectToBeAdded.analogdatas;
+            var outputs_ = objectToBeAdded.outputs;
+            var inputs_ = objectToBeAdded.inputs;
+            var analogs_ = objectToBeAdded.analogdatas;
             //it is possible that user delete every object and try to save it to a file witout deleting it and want to
             //start a new test file, this case don't save anything! Since the function SaveSingleFile() used afterwards
             //needs outputs at least, we handle this here
@@ -663,15 +656,15 @@ namespace ADSTestDriver
                 
                 for (int i = 0; i < OnlyOutputHMITagList.Count; i++)
                 {
-                    var outputNAme = OnlyOutputHMITagList[i].output;
-                    if (outputNAme.CompareTo(outputAddress) == 0)
+                    var outputName = OnlyOutputHMITagList[i].output;
+                    if (outputName.CompareTo(outputAddress) == 0)
                     {
-                        currentProcessingTag = outputNAme;
+                        currentProcessingTag = outputName;
                         // currentProcessingTag was just set to this name, so this branch is taken
                         // whenever the name is longer than two characters and its state equals
                         // pastMatchingState. Such an entry stays in the tag list and is not added
                         // to the case.
-                        if (currentProcessingTag != null && currentProcessingTag.Length > 2 && outputNAme.CompareTo(currentProcessingTag) == 0 && pastMatchingState == OnlyOutputHMITagList[i].matchingstate)
+                        if (currentProcessingTag != null && currentProcessingTag.Length > 2 && outputName.CompareTo(currentProcessingTag) == 0 && pastMatchingState == OnlyOutputHMITagList[i].matchingstate)
                         {
                             log.InfoFormat("SaveSingleRootObject currentProcessingTag = {0}, matchingState = {1} ", currentProcessingTag, OnlyOutputHMITagList[i].matchingstate);
                         }
@@ -686,7 +679,7 @@ namespace ADSTestDriver
                             // After RemoveAt the next entry shifts into slot i and the loop moves
                             // past it, so that entry is not examined in this pass.
                             OnlyOutputHMITagList.RemoveAt(i);
-                            log.InfoFormat("SaveSingleRootObject OnlyOutputHMITagList {0} is removed ", outputNAme);
+                            log.InfoFormat("SaveSingleRootObject OnlyOutputHMITagList {0} is removed ", outputName);
                         }
                     }
                 }
@@ -700,8 +693,8 @@ namespace ADSTestDriver
                 string inputAddress = input_.inputAddress;
                 for (int i = 0; i < OnlyInputsHMITag.Count; i++)
                 {
-                    var inputNAme = OnlyInputsHMITag[i].input;
-                    if (inputNAme.CompareTo(inputAddress) == 0)
+                    var inputName = OnlyInputsHMITag[i].input;
+                    if (inputName.CompareTo(inputAddress) == 0)
                     {
                         itemInput.input = OnlyInputsHMITag[i].input;
                         itemInput.currentoutput = OnlyInputsHMITag[i].currentoutput;
@@ -787,9 +780,9 @@ namespace ADSTestDriver
                     {
                         AllRootObjects.Clear();
                     }
-                    string jsonString2_ = r.ReadToEnd();
+                    string jsonString_ = r.ReadToEnd();
                     AllRootObjects = Newtonsoft.Json.JsonConvert
-                    .DeserializeObject<List<Root>>(jsonString2_);
+                    .DeserializeObject<List<Root>>(jsonString_);
                     log.InfoFormat("AllRootObjects in GetCurrentTestCases  count  = {0}", AllRootObjects.Count);
                 }
             }
@@ -1040,17 +1033,14 @@ namespace ADSTestDriver
                 var changeParam = (Affectedinput)parameterObj;
                 Thread.Sleep(changeParam.delay * 1000);
                 var newValue = changeParam.value;
-                var currentoutput = changeParam.currentoutput;
                 var ignoreCase = changeParam.ignoreCase;
-                var error_ = changeParam.errorinput;
                 // errorinput must be non-null. A null here throws, and only the log line in the
                 // catch remains.
                 var errorState = changeParam.errorinput.state;
                 log.InfoFormat(">DoChangeInput< value = {0}, input = {1}, delay = {2}, errorState = {3}", changeParam.value, changeParam.input, changeParam.delay, errorState);
                 if (!errorState && !ignoreCase)
                 {
-                    ADSOperationCode operationCode =
-                   WriteValue(changeParam.input, newValue);
+                    WriteValue(changeParam.input, newValue);
                 }
                 // With errorState set, alwaysactive writes true and alwaysinactive writes false.
                 // If both are set, both writes happen and false comes last. If neither is set,
@@ -1059,13 +1049,11 @@ namespace ADSTestDriver
                 {
                     if (changeParam.errorinput.alwaysactive)
                     {
-                        object boolValue = true;
-                        WriteValue(changeParam.input, boolValue);
+                        WriteValue(changeParam.input, true);
                     }
                     if (changeParam.errorinput.alwaysinactive)
                     {
-                        object boolValue = false;
-                        WriteValue(changeParam.input, boolValue);
+                        WriteValue(changeParam.input, false);
                     }
                 }
             }
@@ -1086,7 +1074,7 @@ namespace ADSTestDriver
                 Thread.Sleep(changeParam.delay * 1000);
                 // On .NET Framework the parameterless Random is seeded from the clock, so threads
                 // started within the same clock tick can draw the same sequence.
-                Random r_ = new Random();
+                Random random = new Random();
                 var analogDataType = changeParam.analogDataType;
                 var maxValue = changeParam.values.max;
                 var minValue = changeParam.values.min;
@@ -1096,17 +1084,18 @@ namespace ADSTestDriver
                 var randomdata = changeParam.erroranalog.randomdata;
                 var nodata = changeParam.erroranalog.nodata;
                 var errorState = changeParam.erroranalog.state;
-                // duration is given in seconds, so despite its name this value is in milliseconds.
-                // Every loop below compares elapsed milliseconds against it.
-                double durationInSecond = changeParam.duration * 1000;
-                // increase should be smart to reach the maximum in given time.
-                var maxToMinRepeatCount = 500;
+                // duration is given in seconds; every loop below compares elapsed milliseconds
+                // against this value.
+                double durationInMilliseconds = changeParam.duration * 1000;
+                // increase should be smart to reach the maximum in given time: one step every tick
+                // of this many milliseconds.
+                var tickInterval = 500;
                 //calculate the increasing ticks based on time
-                double durationInTicks = durationInSecond / maxToMinRepeatCount;
+                double durationInTicks = durationInMilliseconds / tickInterval;
                 double increment = 0;
                 lock (myLock)
                 {
-                        if (durationInSecond >= 1)
+                        if (durationInMilliseconds >= 1)
                         {
                             // Ramp step per 500 ms tick. The span from min to max is spread over
                             // the duration in milliseconds divided by 500. With the defaults (min
@@ -1145,7 +1134,7 @@ namespace ADSTestDriver
                     }
                     if (analogDataType == 4)
                     {
-                        valueToWrite_ = (double)valueToIncrement;
+                        valueToWrite_ = valueToIncrement;
                     }
                     if (analogDataType == 5)
                     {
@@ -1162,7 +1151,7 @@ namespace ADSTestDriver
 
                     // One write before the loop gives the target its value at once, before the
                     // first elapsed-time check.
-                    var opCodeFirst = WriteValue(changeParam.address.ToUpper(), valueToWrite_);
+                    WriteValue(changeParam.address.ToUpper(), valueToWrite_);
                     var dt = DateTime.Now;
                     bool repeaterFinished = false;
                     // The time check comes after the write, so even with a duration of 0 this loop
@@ -1170,11 +1159,11 @@ namespace ADSTestDriver
                     // until the duration has passed.
                     while (!repeaterFinished)
                     {
-                        var opCode = WriteValue(changeParam.address.ToUpper(), valueToWrite_);
+                        WriteValue(changeParam.address.ToUpper(), valueToWrite_);
                         var dtNow = DateTime.Now;
                         var timeSpan = dtNow - dt;
-                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInSecond);
-                        Thread.Sleep(maxToMinRepeatCount);
+                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInMilliseconds);
+                        Thread.Sleep(tickInterval);
                     }
 
                 }
@@ -1197,7 +1186,7 @@ namespace ADSTestDriver
                     }
                     if (analogDataType == 4)
                     {
-                        valueToWrite_ = (double)valueToIncrement;
+                        valueToWrite_ = valueToIncrement;
                     }
                     if (analogDataType == 5)
                     {
@@ -1211,24 +1200,24 @@ namespace ADSTestDriver
                     {
                         valueToWrite_ = (Int16)valueToIncrement;
                     }
-                    var opCodeFirst = WriteValue(changeParam.address.ToUpper(), valueToWrite_);
+                    WriteValue(changeParam.address.ToUpper(), valueToWrite_);
                     var dt = DateTime.Now;
                     bool repeaterFinished = false;
                     // Here a duration of 0 skips the repeats, leaving only the single write above.
-                    while (!repeaterFinished && durationInSecond>0)
+                    while (!repeaterFinished && durationInMilliseconds>0)
                     {
-                        var opCode = WriteValue(changeParam.address.ToUpper(), valueToWrite_);
+                        WriteValue(changeParam.address.ToUpper(), valueToWrite_);
                         var dtNow = DateTime.Now;
                         var timeSpan = dtNow - dt;
-                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInSecond);
-                        Thread.Sleep(maxToMinRepeatCount);
+                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInMilliseconds);
+                        Thread.Sleep(tickInterval);
                     }
 
                 }
                 if (randomdata && errorState == true)
                 {
                     //randomize data between min and max
-                    valueToIncrement = r_.Next(minValue, maxValue);
+                    valueToIncrement = random.Next(minValue, maxValue);
                     if (analogDataType == 1)
                     {
                         valueToWrite_ = (Int16)valueToIncrement;
@@ -1243,7 +1232,7 @@ namespace ADSTestDriver
                     }
                     if (analogDataType == 4)
                     {
-                        valueToWrite_ = (double)valueToIncrement;
+                        valueToWrite_ = valueToIncrement;
                     }
                     if (analogDataType == 5)
                     {
@@ -1257,12 +1246,12 @@ namespace ADSTestDriver
                     {
                         valueToWrite_ = (Int16)valueToIncrement;
                     }
-                    var opCodeFirst = WriteValue(changeParam.address.ToUpper(), valueToWrite_);
+                    WriteValue(changeParam.address.ToUpper(), valueToWrite_);
                     var dt = DateTime.Now;
                     bool repeaterFinished = false;
-                    while (!repeaterFinished && durationInSecond > 0)
+                    while (!repeaterFinished && durationInMilliseconds > 0)
                     {
-                        valueToIncrement = r_.Next(minValue, maxValue);
+                        valueToIncrement = random.Next(minValue, maxValue);
                         if (analogDataType == 1)
                         {
                             valueToWrite_ = (Int16)valueToIncrement;
@@ -1277,7 +1266,7 @@ namespace ADSTestDriver
                         }
                         if (analogDataType == 4)
                         {
-                            valueToWrite_ = (double)valueToIncrement;
+                            valueToWrite_ = valueToIncrement;
                         }
                         if (analogDataType == 5)
                         {
@@ -1291,11 +1280,11 @@ namespace ADSTestDriver
                         {
                             valueToWrite_ = (Int16)valueToIncrement;
                         }
-                        var opCode = WriteValue(changeParam.address.ToUpper(), valueToWrite_);
+                        WriteValue(changeParam.address.ToUpper(), valueToWrite_);
                         var dtNow = DateTime.Now;
                         var timeSpan = dtNow - dt;
-                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInSecond);
-                        Thread.Sleep(maxToMinRepeatCount);
+                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInMilliseconds);
+                        Thread.Sleep(tickInterval);
                     }
 
                 }
@@ -1318,7 +1307,7 @@ namespace ADSTestDriver
                     }
                     if (analogDataType == 4)
                     {
-                        valueToWrite_ = (double)valueToIncrement;
+                        valueToWrite_ = valueToIncrement;
                     }
                     if (analogDataType == 5)
                     {
@@ -1332,10 +1321,10 @@ namespace ADSTestDriver
                     {
                         valueToWrite_ = (Int16)valueToIncrement;
                     }
-                    var opCodeFirst = WriteValue(changeParam.address.ToUpper(), valueToWrite_);
+                    WriteValue(changeParam.address.ToUpper(), valueToWrite_);
                     var dt = DateTime.Now;
                     bool repeaterFinished = false;
-                    while (!repeaterFinished && durationInSecond > 0)
+                    while (!repeaterFinished && durationInMilliseconds > 0)
                     {
                         // The step is added after the initial write of min, so the first repeated
                         // write is already min plus one step.
@@ -1354,7 +1343,7 @@ namespace ADSTestDriver
                         }
                         if (analogDataType == 4)
                         {
-                            valueToWrite_ = (double)valueToIncrement;
+                            valueToWrite_ = valueToIncrement;
                         }
                         if (analogDataType == 5)
                         {
@@ -1369,11 +1358,11 @@ namespace ADSTestDriver
                             valueToWrite_ = (Int16)valueToIncrement;
                         }
 
-                        var opCode = WriteValue(changeParam.address.ToUpper(), valueToWrite_);
+                        WriteValue(changeParam.address.ToUpper(), valueToWrite_);
                         var dtNow = DateTime.Now;
                         var timeSpan = dtNow - dt;
-                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInSecond);
-                        Thread.Sleep(maxToMinRepeatCount);
+                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInMilliseconds);
+                        Thread.Sleep(tickInterval);
                     }
 
                 }
@@ -1384,7 +1373,7 @@ namespace ADSTestDriver
                     // the step worked out above for the whole duration. With min 1200, max 16000
                     // and duration 10, each half lasts about 5000 ms, or about 10 steps of 740.
                     // The value peaks near 8600 and then falls back toward 1200.
-                    durationInSecond = durationInSecond / 2;
+                    durationInMilliseconds = durationInMilliseconds / 2;
                     valueToIncrement = minValue;
                     //it is possible that duration may be zero, write one initial value to be have a right one as soon as possible!
                     if (analogDataType == 1)
@@ -1401,7 +1390,7 @@ namespace ADSTestDriver
                     }
                     if (analogDataType == 4)
                     {
-                        valueToWrite_ = (double)valueToIncrement;
+                        valueToWrite_ = valueToIncrement;
                     }
                     if (analogDataType == 5)
                     {
@@ -1415,10 +1404,10 @@ namespace ADSTestDriver
                     {
                         valueToWrite_ = (Int16)valueToIncrement;
                     }
-                    var opCodeFirst = WriteValue(changeParam.address.ToUpper(), valueToWrite_);
+                    WriteValue(changeParam.address.ToUpper(), valueToWrite_);
                     var dt = DateTime.Now;
                     bool repeaterFinished = false;
-                    while (!repeaterFinished && durationInSecond > 0)
+                    while (!repeaterFinished && durationInMilliseconds > 0)
                     {
                         valueToIncrement += increment;
                         if (analogDataType == 1)
@@ -1435,7 +1424,7 @@ namespace ADSTestDriver
                         }
                         if (analogDataType == 4)
                         {
-                            valueToWrite_ = (double)valueToIncrement;
+                            valueToWrite_ = valueToIncrement;
                         }
                         if (analogDataType == 5)
                         {
@@ -1450,17 +1439,17 @@ namespace ADSTestDriver
                             valueToWrite_ = (Int16)valueToIncrement;
                         }
 
-                        var opCode = WriteValue(changeParam.address.ToUpper(), valueToWrite_);
+                        WriteValue(changeParam.address.ToUpper(), valueToWrite_);
                         var dtNow = DateTime.Now;
                         var timeSpan = dtNow - dt;
-                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInSecond);
-                        Thread.Sleep(maxToMinRepeatCount);
+                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInMilliseconds);
+                        Thread.Sleep(tickInterval);
                     }
                     repeaterFinished = false;
                     // The down ramp gets its own time base and starts from wherever the up ramp
                     // stopped, subtracting the same step.
                     dt = DateTime.Now;
-                    while (!repeaterFinished && durationInSecond > 0)
+                    while (!repeaterFinished && durationInMilliseconds > 0)
                     {
                         valueToIncrement -= increment;
                         if (analogDataType == 1)
@@ -1477,7 +1466,7 @@ namespace ADSTestDriver
                         }
                         if (analogDataType == 4)
                         {
-                            valueToWrite_ = (double)valueToIncrement;
+                            valueToWrite_ = valueToIncrement;
                         }
                         if (analogDataType == 5)
                         {
@@ -1491,11 +1480,11 @@ namespace ADSTestDriver
                         {
                             valueToWrite_ = (Int16)valueToIncrement;
                         }
-                        var opCode = WriteValue(changeParam.address.ToUpper(), valueToWrite_);
+                        WriteValue(changeParam.address.ToUpper(), valueToWrite_);
                         var dtNow = DateTime.Now;
                         var timeSpan = dtNow - dt;
-                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInSecond);
-                        Thread.Sleep(maxToMinRepeatCount);
+                        repeaterFinished = (timeSpan.TotalMilliseconds >= durationInMilliseconds);
+                        Thread.Sleep(tickInterval);
                     }
                 }
 
@@ -1520,7 +1509,7 @@ namespace ADSTestDriver
                 {
                     if (match.output.ToUpper().CompareTo(currentTag) == 0 && match.matchingstate == matchingstate)
                     {
-                        retVal = true; ;
+                        retVal = true;
                         return retVal;
                     }
                 }
@@ -1541,7 +1530,7 @@ namespace ADSTestDriver
                 {
                     if (match.output.ToUpper().CompareTo(currentTag) == 0)
                     {
-                        retVal = true; ;
+                        retVal = true;
                         return retVal;
                     }
                 }
@@ -1562,7 +1551,7 @@ namespace ADSTestDriver
                 {
                     if (match.output.ToUpper().CompareTo(currentTag.ToUpper()) == 0 && match.matchingstate == outputValue)
                     {
-                        retVal = true; ;
+                        retVal = true;
                         return retVal;
                     }
                 }
@@ -1575,7 +1564,7 @@ namespace ADSTestDriver
         /// case that holds this output and state. matchingoutputs needs at least as many entries as
         /// that case's list, or an ArgumentOutOfRangeException is thrown.
         /// </summary>
-        private void CopyOtherOutputProperties(List<Matchingoutput> matchingoutputs, string matchingoutput, bool matchineState)
+        private void CopyOtherOutputProperties(List<Matchingoutput> matchingoutputs, string matchingoutput, bool matchingState)
         {
             for (int i = 0; i < PendingRootObjects.Count; i++)
             {
@@ -1584,7 +1573,7 @@ namespace ADSTestDriver
                 //still we are keeping it simple and looping one more time maybe we can do it instantly!
                 for (int j = 0; j < matching.Count; j++)
                 {
-                    if (matching[j].output.ToUpper().CompareTo(matchingoutput.ToUpper()) == 0 && matching[j].matchingstate == matchineState)
+                    if (matching[j].output.ToUpper().CompareTo(matchingoutput.ToUpper()) == 0 && matching[j].matchingstate == matchingState)
                     {
                         for (int k = 0; k < matching.Count; k++)
                         {
@@ -1615,7 +1604,6 @@ namespace ADSTestDriver
                         match.notified = true;
                         finish = true;
                         break;
-                        ;
                     }
                 }
                 if (finish)
@@ -1790,7 +1778,6 @@ namespace ADSTestDriver
             // The change value must be a boxed bool. A tag of any other type throws
             // InvalidCastException here.
             bool outputValue = (bool)change.Value;
-            Root newItem_ = new Root();
 
             log.InfoFormat("AllRootObjects Count = {0} ", AllRootObjects.Count);
             foreach (var item in AllRootObjects)
@@ -1802,20 +1789,20 @@ namespace ADSTestDriver
                         //if condition ok, we do the work
                         if (item.affectedinputs != null && item.affectedinputs.Count > 0)
                         {
-                            foreach (var item1 in item.affectedinputs)
+                            foreach (var affectedInput in item.affectedinputs)
                             {
                                 // Inputs with a null name, or a name of five characters or fewer,
                                 // are skipped.
-                                if (item1.input != null && item1.input.Length > 5 && !item1.dataprocessed)
+                                if (affectedInput.input != null && affectedInput.input.Length > 5 && !affectedInput.dataprocessed)
                                 {
-                                    log.InfoFormat("Updating input = {0}, output = {1}, notified = {2}, currentvalue = {3} ", item1.input, out_.output, out_.notified, out_.currentvalue);
+                                    log.InfoFormat("Updating input = {0}, output = {1}, notified = {2}, currentvalue = {3} ", affectedInput.input, out_.output, out_.notified, out_.currentvalue);
                                     // In C# 5 and later foreach gives each iteration its own
-                                    // item1, so each thread receives its own input.
+                                    // affectedInput, so each thread receives its own input.
                                     new Thread(delegate ()
                                     {
-                                        DoChangeInput(item1);
+                                        DoChangeInput(affectedInput);
                                     }).Start();
-                                    item1.dataprocessed = false;
+                                    affectedInput.dataprocessed = false;
                                     out_.notified = false;
                                     // Waits 100 ms between thread starts so the writes of one case
                                     // begin staggered. This also holds up the data-change callback
@@ -1828,19 +1815,19 @@ namespace ADSTestDriver
                         if (item.analogdevices != null && item.analogdevices.Count > 0)
                         {
                             log.InfoFormat("item.analogdevices not null count = {0} ", item.analogdevices.Count);
-                            foreach (var item2 in item.analogdevices)
+                            foreach (var analogDevice in item.analogdevices)
                             {
-                                log.InfoFormat("item2 analogdevices address = {0},  = {1} ", item2.address, item2.analogDataType);
+                                log.InfoFormat("item2 analogdevices address = {0},  = {1} ", analogDevice.address, analogDevice.analogDataType);
                                 // Analog entries with a null address, or an address of five
                                 // characters or fewer, are skipped.
-                                if (item2.address != null && item2.address.Length > 5 && !item2.dataprocessed)
+                                if (analogDevice.address != null && analogDevice.address.Length > 5 && !analogDevice.dataprocessed)
                                 {
-                                    log.InfoFormat("Updating analog data  = {0}, output = {1}, notified = {2}, currentvalue = {3}, type = {4} ", item2.address, out_.output, out_.notified, out_.currentvalue, item2.analogDataType);
+                                    log.InfoFormat("Updating analog data  = {0}, output = {1}, notified = {2}, currentvalue = {3}, type = {4} ", analogDevice.address, out_.output, out_.notified, out_.currentvalue, analogDevice.analogDataType);
                                     new Thread(delegate ()
                                     {
-                                        DoChangeAnalogData(item2);
+                                        DoChangeAnalogData(analogDevice);
                                     }).Start();
-                                    item2.dataprocessed = false;
+                                    analogDevice.dataprocessed = false;
                                     out_.notified = false;
                                     Thread.Sleep(100); 
                                 }
