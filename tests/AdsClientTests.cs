@@ -7,7 +7,7 @@ using ADSTestDriver;
 using Xunit;
 
 /// <summary>
-/// Job 16: AdsClient and the driver's reads and writes used directly, and the symbol rules that
+/// AdsClient and the driver's reads and writes used directly, and the symbol rules that
 /// LoadVariableInfos rests on.
 /// </summary>
 public class AdsClientTests

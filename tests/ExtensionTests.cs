@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 
 /// <summary>
-/// Jobs 1 to 5 and 15: the extension's start, connection and offered tags.
+/// The extension's start, connection and offered tags.
 /// </summary>
 public class ExtensionTests
 {

@@ -4,7 +4,7 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 
 /// <summary>
-/// Jobs 6 to 13: composing, saving, listing, loading and deleting test files.
+/// Composing, saving, listing, loading and deleting test files.
 /// </summary>
 public class TestFileTests
 {

@@ -5,8 +5,8 @@ using System.Threading;
 using Xunit;
 
 /// <summary>
-/// Job 14: a watched output reaching a loaded case's state writes the case's inputs and drives its
-/// analog values, once the test is started.
+/// The test run: a watched output reaching a loaded case's state writes the case's inputs and
+/// drives its analog values, once the test is started.
 /// </summary>
 public class TestRunTests
 {

@@ -11,12 +11,12 @@ namespace ADSTestDriver
     /// </summary>
     public class Device
     {
-        int INPUTTAG = 10;
-        int OUTPUTTAG = 10;
+        const int INPUTTAG = 10;
+        const int OUTPUTTAG = 10;
 
         public String ROOTPATH = "";
-        public String[] inputTags = new String[10];
-        public String[] outputTags = new String[10];
+        public String[] inputTags = new String[INPUTTAG];
+        public String[] outputTags = new String[OUTPUTTAG];
 
         /// <summary>
         /// Slots start as "" rather than null so that the Length checks in SetInputTag and

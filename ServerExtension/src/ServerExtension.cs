@@ -238,8 +238,8 @@ public class ServerExtension : IServerExtension
                             case "GetCurrentTestFileName":
                                 if (clientDriver != null)
                                 {
-                                    string cpnnectionpath = clientDriver.GetCurrentTestFileName();
-                                    c.ReadValue = cpnnectionpath;
+                                    string currentTestFileName = clientDriver.GetCurrentTestFileName();
+                                    c.ReadValue = currentTestFileName;
 
 
                                     c.ExtensionResult = ServerExtensionErrorValue.ServerExtensionSuccess;
@@ -325,8 +325,8 @@ public class ServerExtension : IServerExtension
                                     clientDriver = new ADSTestDriverClass();
                                 }
                                 
-                                int result2 = clientDriver.InitDriver();
-                                if (result2 == 0)
+                                int initResult = clientDriver.InitDriver();
+                                if (initResult == 0)
                                 {
                                     c.ReadValue = ServerExtensionErrorValue.ServerExtensionSuccess;
                                 }
@@ -335,7 +335,7 @@ public class ServerExtension : IServerExtension
                                     c.ReadValue = ServerExtensionErrorValue.ServerExtensionFail;
                                 }
                                     
-                                log.InfoFormat("InitExtension done, status = {0}",result2);
+                                log.InfoFormat("InitExtension done, status = {0}",initResult);
                                 break;
 
                             default:
